@@ -20,6 +20,7 @@ internal static class Breeding
         hare.m_requiredLovePoints = boar.m_requiredLovePoints;
         hare.m_minOffspringLevel = boar.m_minOffspringLevel;
 
+        // The offspring comes from the caller, not the boar, so hares bear their own young.
         hare.m_offspring = offspring;
         hare.m_spawnOffset = boar.m_spawnOffset;
         hare.m_spawnOffsetMax = boar.m_spawnOffsetMax;

@@ -14,7 +14,7 @@ using UnityEngine;
 namespace TameRabbits;
 
 [BepInPlugin(Guid, "TameRabbits", Version)]
-public sealed class Plugin : BaseUnityPlugin
+public sealed partial class Plugin : BaseUnityPlugin
 {
     private const string Guid = "fr.cylero.tamerabbits";
     private const string Version = "1.0.3";
@@ -37,7 +37,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
     }
 
     private static void ConfigureAdult(GameObject adult, ItemDrop carrot, List<GameObject> prefabs)

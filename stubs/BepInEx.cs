@@ -1,0 +1,51 @@
+/*
+ * Plain stand-in for the BepInEx loader, which no registry serves: the plug-in attribute, the
+ * plug-in base class and a log source that prints each line to the console.
+ */
+using System;
+using System.Reflection;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            Logger = new Logging.ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
+        }
+
+        protected Logging.ManualLogSource Logger { get; }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+
+        public void LogInfo(object data) => Log("Info", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogError(object data) => Log("Error", data);
+
+        private void Log(string level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
+    }
+}
