@@ -4,7 +4,6 @@
  * OnDestroy are sent as the engine sends them, and Time.Advance runs one frame.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -86,12 +85,6 @@ public class Object
         {
             var copy = (Array)array.Clone();
             for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(array.GetValue(i)), i);
-            return copy;
-        }
-        if (value is IList list)
-        {
-            var copy = (IList)Activator.CreateInstance(value.GetType());
-            foreach (object? item in list) copy.Add(CopyValue(item));
             return copy;
         }
         if (!value.GetType().IsSerializable) return value;
