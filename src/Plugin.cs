@@ -67,18 +67,18 @@ public sealed partial class Plugin : BaseUnityPlugin
         private static void Prefix(ZNetScene __instance)
         {
             List<GameObject> prefabs = __instance.m_prefabs;
-            int haresIndex = prefabs.FindIndex(prefab => prefab && prefab.name == HareName);
+            int hareIndex = prefabs.FindIndex(prefab => prefab && prefab.name == HareName);
             GameObject? boar = prefabs.Find(prefab => prefab && prefab.name == "Boar");
             GameObject? carrot = prefabs.Find(prefab => prefab && prefab.name == "Carrot");
-            if (haresIndex < 0 || !boar || !carrot)
+            if (hareIndex < 0 || !boar || !carrot)
             {
                 log.LogWarning("Cannot configure hares. The scene is missing Hare, Boar, or Carrot.");
                 return;
             }
 
-            GameObject haresPrefab = prefabs[haresIndex];
-            var ai = haresPrefab.GetComponent<AnimalAI>() as AnimalAI;
-            var character = haresPrefab.GetComponent<Character>();
+            GameObject harePrefab = prefabs[hareIndex];
+            var ai = harePrefab.GetComponent<AnimalAI>() as AnimalAI;
+            var character = harePrefab.GetComponent<Character>();
             var boarProcreation = boar.GetComponent<Procreation>();
             Growup? boarKidGrowup = boarProcreation && boarProcreation.m_offspring ?
                 boarProcreation.m_offspring.GetComponent<Growup>() : null;
@@ -99,13 +99,13 @@ public sealed partial class Plugin : BaseUnityPlugin
             holder.transform.SetParent(__instance.transform, false);
             try
             {
-                var adult = Object.Instantiate(haresPrefab, holder.transform, false);
+                var adult = Object.Instantiate(harePrefab, holder.transform, false);
                 // Instantiate adds a clone suffix. Restoring the name keeps lookups by HareName,
                 // such as the spawn patch's, finding this copy.
                 adult.name = HareName;
                 ConfigureAdult(adult, carrotItem, prefabs);
 
-                var kit = Object.Instantiate(haresPrefab, holder.transform, false);
+                var kit = Object.Instantiate(harePrefab, holder.transform, false);
                 kit.name = KitName;
                 kit.transform.localScale *= 0.65f;
                 var kitDrop = kit.GetComponent<CharacterDrop>();
@@ -121,7 +121,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 
                 // Replacing the entry at the same index swaps the original hare out of the list
                 // that the original Awake then processes; the kit is appended as a new prefab.
-                prefabs[haresIndex] = adult;
+                prefabs[hareIndex] = adult;
                 prefabs.Add(kit);
                 log.LogInfo($"Hare prefabs registered. Breeding threshold: {procreation.m_maxCreatures} " +
                             $"in {procreation.m_totalCheckRange:g} m.");
