@@ -77,7 +77,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
 
             GameObject harePrefab = prefabs[hareIndex];
-            var ai = harePrefab.GetComponent<AnimalAI>() as AnimalAI;
+            var ai = harePrefab.GetComponent<AnimalAI>();
             var character = harePrefab.GetComponent<Character>();
             var boarProcreation = boar.GetComponent<Procreation>();
             Growup? boarKidGrowup = boarProcreation && boarProcreation.m_offspring ?
