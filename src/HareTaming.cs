@@ -36,10 +36,10 @@ internal static class HareTaming
 
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        var field = AccessTools.Field(typeof(Tameable), "m_monsterAI");
         var replacements = new Dictionary<MemberInfo, MethodInfo>
         {
-            [field] = AccessTools.Method(typeof(HareTaming), nameof(GetTamingAI)),
+            [AccessTools.Field(typeof(Tameable), "m_monsterAI")] =
+                AccessTools.Method(typeof(HareTaming), nameof(GetTamingAI)),
             [AccessTools.Method(typeof(MonsterAI), nameof(MonsterAI.MakeTame))] =
                 AccessTools.Method(typeof(HareTaming), nameof(MakeTame)),
             [AccessTools.Method(typeof(MonsterAI), nameof(MonsterAI.SetDespawnInDay))] =
