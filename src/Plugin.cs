@@ -32,7 +32,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         log = Logger;
         harmony = new Harmony(Guid);
         harmony.PatchAll(typeof(Plugin).Assembly);
-        Logger.LogInfo("TameRabbits 1.0.3 loaded (" + Guid + ").");
+        Logger.LogInfo("TameRabbits " + Version + " loaded (" + Guid + ").");
     }
 
     private void OnDestroy()
